@@ -32,6 +32,17 @@ namespace A10_Setup
                 return;
             }
 
+            UpdateProgram(main_path);
+        }
+
+        //-----------------------------------------------------------------------    
+        // Method     : UpdateProgram  
+        // Parameters : string main_path
+        /// <summary>
+        /// USB 인증 후 업데이트 진행 (VS Runtime 설치, 설치/실행 확인, 파일 복사).
+        /// </summary>
+        internal static void UpdateProgram(string main_path)
+        {
             //---------------------------------------------
             // Vistual Studio Runtime 설치.
             var vs_runtimes = GetVisualStudioRuntimeList();
@@ -40,7 +51,7 @@ namespace A10_Setup
             {
                 if (vs_runtimes.ToList().Exists(n => n.Contains("Microsoft Visual C++ 2017 Redistributable (x64)")) == false)
                 {
-                    visual_run_installer = Path.Combine(Application.StartupPath, "vc_redist.x64.exe");
+                    visual_run_installer = Path.Combine(main_path, "vc_redist.x64.exe");
                     var params_visual_run = $"/i /q";
 
                     Process runVisualRun = new Process()
@@ -60,7 +71,7 @@ namespace A10_Setup
             {
                 if (vs_runtimes.ToList().Exists(n => n.Contains("Microsoft Visual C++ 2017 Redistributable (x86)")) == false)
                 {
-                    visual_run_installer = Path.Combine(Application.StartupPath, "vc_redist.x86.exe");
+                    visual_run_installer = Path.Combine(main_path, "vc_redist.x86.exe");
                     var params_visual_run = $"/i /q";
 
                     Process runVisualRun = new Process()
@@ -105,13 +116,13 @@ namespace A10_Setup
             var unzip_path = string.Empty;
             if(Environment.Is64BitOperatingSystem == true)
             {
-                update_zip = Path.Combine(Application.StartupPath, "Update_64.zip");
+                update_zip = Path.Combine(main_path, "Update_64.zip");
                 update_pswd = "<UPDATE_ZIP_PASSWORD_64>";
                 unzip_path = Path.Combine(sys_app_data, "Update_64");
             }
             else
             {
-                update_zip = Path.Combine(Application.StartupPath, "Update_32.zip");
+                update_zip = Path.Combine(main_path, "Update_32.zip");
                 update_pswd = "<UPDATE_ZIP_PASSWORD_32>";
                 unzip_path = Path.Combine(sys_app_data, "Update_32");
             }
