@@ -150,7 +150,10 @@ namespace A10_Setup
                 DirectoryCopy(unzip_path, pgm_drive, true);
                 MessageBox.Show(A10_Setup.Properties.Resources.MSG_COMPLATE_UPDATE, Application.ProductName);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show(A10_Setup.Properties.Resources.MSG_FAIL_UPDATE + Environment.NewLine + ex.Message, Application.ProductName);
+            }
             Directory.Delete(unzip_path, true);
             
             Application.Exit();

@@ -117,6 +117,17 @@ namespace A10_Setup.Tests
             Assert.False(Directory.Exists(Path.Combine(app_data, "Update_64")));
         }
 
+        [Fact]
+        public void UpdateProgram_ReportsFailedCopy()
+        {
+            File.WriteAllText(Path.Combine(pgm_path, "lib"), "not a folder");
+
+            var messages = RunUpdate();
+
+            Assert.Single(messages);
+            Assert.StartsWith(Properties.Resources.MSG_FAIL_UPDATE, messages[0]);
+        }
+
         //-----------------------------------------------------------------------    
         // Method     : RuntimeKeys  
         /// <summary>
