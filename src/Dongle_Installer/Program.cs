@@ -90,9 +90,9 @@ namespace A10_Setup
 
             //---------------------------------------------
             // 실행파일이 설치되어있는지 확인.
-            var pgm_drive = $"{Environment.GetEnvironmentVariable("SystemDrive")}\\VALDANIX\\Vibro-Data_Manager";
-            var excutable_path = Path.Combine(pgm_drive, "Vibro-Data Manager.exe");
-            if (Directory.Exists(pgm_drive) == false || File.Exists(excutable_path) == false)
+            var pgm_path = $"{Environment.GetEnvironmentVariable("SystemDrive")}\\VALDANIX\\Vibro-Data_Manager";
+            var executable_path = Path.Combine(pgm_path, "Vibro-Data Manager.exe");
+            if (Directory.Exists(pgm_path) == false || File.Exists(executable_path) == false)
             {
                 MessageBox.Show(A10_Setup.Properties.Resources.MSG_CAUTION_INSTALL_STATE, Application.ProductName);
                 Application.Exit();
@@ -147,8 +147,8 @@ namespace A10_Setup
             {
                 //---------------------------------------------
                 // 파일 복사
-                DirectoryCopy(unzip_path, pgm_drive, true);
-                MessageBox.Show(A10_Setup.Properties.Resources.MSG_COMPLATE_UPDATE, Application.ProductName);
+                DirectoryCopy(unzip_path, pgm_path, true);
+                MessageBox.Show(A10_Setup.Properties.Resources.MSG_COMPLETE_UPDATE, Application.ProductName);
             }
             catch (Exception ex)
             {

@@ -109,7 +109,7 @@ namespace A10_Setup.Tests
         {
             var messages = RunUpdate();
 
-            Assert.Equal(new[] { Properties.Resources.MSG_COMPLATE_UPDATE }, messages);
+            Assert.Equal(new[] { Properties.Resources.MSG_COMPLETE_UPDATE }, messages);
             Assert.Equal("new", File.ReadAllText(Path.Combine(pgm_path, "Vibro-Data Manager.exe")));
             Assert.Equal("data", File.ReadAllText(Path.Combine(pgm_path, "lib", "data.txt")));
             Assert.Equal("keep", File.ReadAllText(Path.Combine(pgm_path, "settings.ini")));
