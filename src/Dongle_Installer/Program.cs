@@ -2,6 +2,7 @@ using Dongle;
 using Ionic.Zip;
 using Microsoft.Win32;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -27,7 +28,7 @@ namespace A10_Setup
             // USB 인증 체크.
             if (CheckUSBAuthentication() == false)
             {
-                MessageBox.Show(A10_Setup.Properties.Resources.MSG_CAUTION_USB_KEY, Application.ProductName);
+                MessageBox.Show(Properties.Resources.MSG_CAUTION_USB_KEY, Application.ProductName);
                 Application.Exit();
                 return;
             }
@@ -44,12 +45,12 @@ namespace A10_Setup
         internal static void UpdateProgram(string main_path)
         {
             //---------------------------------------------
-            // Vistual Studio Runtime 설치.
+            // Visual Studio Runtime 설치.
             var vs_runtimes = GetVisualStudioRuntimeList();
             var visual_run_installer = string.Empty;
             if (Environment.Is64BitOperatingSystem == true)
             {
-                if (vs_runtimes.ToList().Exists(n => n.Contains("Microsoft Visual C++ 2017 Redistributable (x64)")) == false)
+                if (vs_runtimes.Any(n => n.Contains("Microsoft Visual C++ 2017 Redistributable (x64)")) == false)
                 {
                     visual_run_installer = Path.Combine(main_path, "vc_redist.x64.exe");
                     var params_visual_run = $"/i /q";
@@ -69,7 +70,7 @@ namespace A10_Setup
             }
             else
             {
-                if (vs_runtimes.ToList().Exists(n => n.Contains("Microsoft Visual C++ 2017 Redistributable (x86)")) == false)
+                if (vs_runtimes.Any(n => n.Contains("Microsoft Visual C++ 2017 Redistributable (x86)")) == false)
                 {
                     visual_run_installer = Path.Combine(main_path, "vc_redist.x86.exe");
                     var params_visual_run = $"/i /q";
@@ -94,16 +95,16 @@ namespace A10_Setup
             var executable_path = Path.Combine(pgm_path, "Vibro-Data Manager.exe");
             if (Directory.Exists(pgm_path) == false || File.Exists(executable_path) == false)
             {
-                MessageBox.Show(A10_Setup.Properties.Resources.MSG_CAUTION_INSTALL_STATE, Application.ProductName);
+                MessageBox.Show(Properties.Resources.MSG_CAUTION_INSTALL_STATE, Application.ProductName);
                 Application.Exit();
                 return;
             }
 
             //---------------------------------------------
             // 실행파일 확인
-            if (Process.GetProcessesByName(Path.GetFileNameWithoutExtension("Vibro-Data Manager.exe")).Length > 0)
+            if (Process.GetProcessesByName(Path.GetFileNameWithoutExtension(executable_path)).Length > 0)
             {
-                MessageBox.Show(A10_Setup.Properties.Resources.MSG_CAUTION_RUNNING, Application.ProductName);
+                MessageBox.Show(Properties.Resources.MSG_CAUTION_RUNNING, Application.ProductName);
                 Application.Exit();
                 return;
             }
@@ -148,11 +149,11 @@ namespace A10_Setup
                 //---------------------------------------------
                 // 파일 복사
                 DirectoryCopy(unzip_path, pgm_path, true);
-                MessageBox.Show(A10_Setup.Properties.Resources.MSG_COMPLETE_UPDATE, Application.ProductName);
+                MessageBox.Show(Properties.Resources.MSG_COMPLETE_UPDATE, Application.ProductName);
             }
             catch (Exception ex)
             {
-                MessageBox.Show(A10_Setup.Properties.Resources.MSG_FAIL_UPDATE + Environment.NewLine + ex.Message, Application.ProductName);
+                MessageBox.Show(Properties.Resources.MSG_FAIL_UPDATE + Environment.NewLine + ex.Message, Application.ProductName);
             }
             Directory.Delete(unzip_path, true);
             
@@ -241,7 +242,7 @@ namespace A10_Setup
         {
             //---------------------------------------------------
             // Check registry Keys.
-            var vs_registry_list = new System.Collections.Generic.List<string>();
+            var vs_registry_list = new List<string>();
             var registry_key = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
             RegistryKey regUninstall = Registry.LocalMachine.OpenSubKey(registry_key, false);
 
